@@ -1633,7 +1633,7 @@ namespace cmarcedit
 
                     String sTempFile = "";
 
-                    if (helpers.IsMARC(sSource))
+                    if (IsMARC(sSource))
                     {
 
                         mengine60.mengine60 api = helpers.CreateMARCEngine();
@@ -2063,6 +2063,7 @@ namespace cmarcedit
                     {
                         Print2Console("Source file not defined.  Usage: cmarcedit.exe -s [file] -view [optional: -buffer all|#]"
                             , bSilent);
+                        return;
                     }
 
                     if ((bPretty) && (IsMARC(sSource)))
@@ -2084,7 +2085,7 @@ namespace cmarcedit
                     }
 
                     //Set the default buffer
-                    if (!helpers.IsNumeric(sXSLT, ""))
+                    if (!helpers.IsNumeric(sXSLT, "") && sXSLT.ToLower() != "all")
                     {
                         sXSLT = "2000";
                     }
@@ -2497,7 +2498,7 @@ namespace cmarcedit
             mengine60.mengine60 api = helpers.CreateMARCEngine();
 
             //Check if the source file is MARC...
-            if (!(helpers.IsMARC(sOldSource)))
+            if (!(IsMARC(sOldSource)))
             {
                 //Need to convert it to a MARC.........
 
@@ -2524,7 +2525,7 @@ namespace cmarcedit
 
 
 
-            if (helpers.IsMARC(sOldSource))
+            if (IsMARC(sOldSource))
             {
                 if (codepage == 0)
                 {
