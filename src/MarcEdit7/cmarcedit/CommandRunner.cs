@@ -944,7 +944,7 @@ namespace cmarcedit
                     if (bBatch)
                     {
                         iRecord = objCMAPI.BatchProcess(ref sSource, ref sDest, ref sXSLT,
-                        mengine60.mengine60.BATCH_FUNCTIONS.BATCH_2XML, out iCode, false, "");
+                        mengine60.mengine60.BATCH_FUNCTIONS.BATCH_2MARC, out iCode, false, "");
 
                         //stop the clock...
                         dtEnd = System.DateTime.Now;
@@ -1220,7 +1220,7 @@ namespace cmarcedit
 
                         iCode = 0;
 
-                        if (!System.IO.Directory.Exists(sDest))
+                        if (!System.IO.Directory.Exists(sSource))
                         {
                             iRecord = -1;
                             return;
@@ -1268,9 +1268,9 @@ namespace cmarcedit
                             if (ext != "")
                             {
                                 sFile = sSource + "processed_files" + sData
-                                    + System.IO.Path.GetFileNameWithoutExtension(f) + ".xml";
+                                    + System.IO.Path.GetFileNameWithoutExtension(f) + ".mrc";
 
-                                iRecord += objCMAPI.ReadXMLtoMARC(ref sSource, ref sDest,
+                                iRecord += objCMAPI.ReadXMLtoMARC(ref ext, ref sFile,
                                     ref sMXSLT, ref sXSLT, false, out iCode, iMode);
                             }
                         }
@@ -2562,11 +2562,11 @@ namespace cmarcedit
             else if (codepage == 0 && destcodepage != 1)
             {
                 //from MARC-8 -> X
-                api.ReadMnemonic(ref sUnicodeFile, ref sTempDestination, out iCode, 2);
+                api.ReadMnemonic(ref sOldSource, ref sTempDestination, out iCode, 2);
                 api.ReadMarc(ref sTempDestination, ref sTempSource, out iCode);
-                sUnicodeFile = api.ConvertCustomEncoding(ref sTempDestination, destcodepage);
+                sUnicodeFile = api.ConvertCustomEncoding(ref sTempSource, destcodepage);
 
-                api.ReadMnemonic(ref sTempDestination, ref sOldDestination, out iCode);
+                api.ReadMnemonic(ref sUnicodeFile, ref sOldDestination, out iCode);
             }
             else if (codepage != 0 && codepage != 1 && destcodepage == 0) //To marc
             {
@@ -2582,7 +2582,7 @@ namespace cmarcedit
             }
             else if (codepage == 1 && destcodepage == 0) //utf8 to marc8
             {
-                api.ReadMnemonic(ref sOldSource, ref sOldDestination, out iCode);
+                api.ReadMnemonic(ref sOldSource, ref sOldDestination, out iCode, 3);
             }
             else if (codepage == 1 && destcodepage != 0) //utf8 to X
             {

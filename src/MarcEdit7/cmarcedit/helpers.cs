@@ -60,7 +60,7 @@ namespace cmarcedit
 
         public static string UserDataPath()
         {
-            string sPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "marcedit7") + System.IO.Path.DirectorySeparatorChar;
+            string sPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "marcedit7") + System.IO.Path.DirectorySeparatorChar;
             System.IO.Directory.CreateDirectory(sPath);
             return sPath;
         }
