@@ -6,7 +6,7 @@ namespace cmarcedit.Tests
     public class StartTests
     {
         static readonly string MARC8 = Work.Rec(' ', "001 ocm1", "245 10$aCaf\u00E2e {dollar}5 /$cby me.");
-        static readonly string UTF8 = Work.Rec('a', "001 ocm2", "245 00$aCaf\xC3\xA9 \xE2\x98\xBA.");
+        static readonly string UTF8 = Work.Rec('a', "001 ocm2", "245 00$aCaf\u00C3\u00A9 \u00E2\u0098\u00BA.");
 
         [Fact]
         public void HelpListsSwitchesAndEachJobItsUsage()
@@ -40,7 +40,7 @@ namespace cmarcedit.Tests
                 Assert.Contains("2 records have been processed", w.Run("-break", "-s", "in.mrc", "-d", "out.mrk"));
                 string sMrk = w.Read("out.mrk");
                 Assert.Contains("=LDR  00078nam\\\\2200049\\a\\4500\r\n=001  ocm1\r\n=245  10$aCaf{acute}e {dollar}5 /$cby me.", sMrk);
-                Assert.Contains("=245  00$aCaf\xC3\xA9 \xE2\x98\xBA.", sMrk);
+                Assert.Contains("=245  00$aCaf\u00C3\u00A9 \u00E2\u0098\u00BA.", sMrk);
                 w.Run("-make", "-s", "out.mrk", "-d", "back.mrc");
                 Assert.Equal(MARC8 + UTF8, w.Read("back.mrc"));
             }
@@ -53,12 +53,12 @@ namespace cmarcedit.Tests
             {
                 w.Write("in.mrc", MARC8, UTF8);
                 w.Run("-break", "-utf8", "-s", "in.mrc", "-d", "u.mrk");
-                Assert.Contains("=LDR  00078nam\\a2200049\\a\\4500\r\n=001  ocm1\r\n=245  10$aCafe\xCC\x81 {dollar}5", w.Read("u.mrk"));
+                Assert.Contains("=LDR  00078nam\\a2200049\\a\\4500\r\n=001  ocm1\r\n=245  10$aCafe\u00CC\u0081 {dollar}5", w.Read("u.mrk"));
                 w.Run("-break", "-marc8", "-s", "in.mrc", "-d", "m.mrk");
                 Assert.Contains("=LDR  00070nam\\\\2200049\\a\\4500\r\n=001  ocm2\r\n=245  00$aCaf{acute}e &#x263A;.", w.Read("m.mrk"));
-                w.Write("w.mrc", Work.Rec(' ', "245 00$aCaf\xE9."));
+                w.Write("w.mrc", Work.Rec(' ', "245 00$aCaf\u00E9."));
                 w.Run("-break", "-utf8", "-encoding", "1252", "-s", "w.mrc", "-d", "w.mrk");
-                Assert.Contains("$aCafe\xCC\x81.", w.Read("w.mrk"));
+                Assert.Contains("$aCafe\u00CC\u0081.", w.Read("w.mrk"));
             }
         }
 
@@ -71,7 +71,7 @@ namespace cmarcedit.Tests
                 w.Run("-make", "-s", "in.mrk", "-d", "out.mrc");
                 Assert.Equal(MARC8, w.Read("out.mrc"));
                 w.Run("-make", "-utf8", "-s", "in.mrk", "-d", "u.mrc");
-                Assert.Equal(Work.Rec('a', "001 ocm1", "245 10$aCafe\xCC\x81 {dollar}5 /$cby me."), w.Read("u.mrc"));
+                Assert.Equal(Work.Rec('a', "001 ocm1", "245 10$aCafe\u00CC\u0081 {dollar}5 /$cby me."), w.Read("u.mrc"));
                 File.WriteAllText(w["u.mrk"], "=LDR  00000nam\\a2200000\\a\\4500\n=245  00$aCaf\u00E9 \u263A.\n");
                 w.Run("-make", "-marc8", "-s", "u.mrk", "-d", "m.mrc");
                 Assert.Equal(Work.Rec(' ', "245 00$aCaf\u00E2e &#x263A;."), w.Read("m.mrc"));
@@ -113,7 +113,7 @@ namespace cmarcedit.Tests
                 w.Write("in.mrc", string.Concat(System.Linq.Enumerable.Repeat(MARC8, 30)));
                 Assert.Equal(2000, w.Run("-view", "-s", "in.mrc").Split('\n')[1].TrimEnd().Length);
                 Assert.Equal("00078nam  2200049 a 45000010005000002450", w.Run("-view", "-s", "in.mrc", "-buffer", "40").Split('\n')[1]);
-                Assert.Contains("by me.\x1E\x1D\n", w.Run("-view", "-s", "in.mrc", "-buffer", "ALL").Replace("\u00E2", "\xE2"));
+                Assert.Contains("by me.\u001E\u001D\n", w.Run("-view", "-s", "in.mrc", "-buffer", "ALL").Replace("\u00E2", "\u00E2"));
                 Assert.Contains("=245  10$aCaf{acute}e", w.Run("-view", "-s", "in.mrc", "-pretty"));
                 Assert.DoesNotContain("Exception", w.Run("-view", "-s", "none.mrc"));
             }

@@ -56,13 +56,13 @@ namespace cmarcedit.Tests
             foreach (string sField in sFields)
             {
                 string sData = sField.Substring(4);
-                sData = (sField.StartsWith("00") ? sData : sData.Replace('$', '\x1F')).Replace("{dollar}", "$") + "\x1E";
+                sData = (sField.StartsWith("00") ? sData : sData.Replace('$', '\u001F')).Replace("{dollar}", "$") + "\u001E";
                 sDirectory.Append(sField.Substring(0, 3) + sData.Length.ToString("0000") + sBody.Length.ToString("00000"));
                 sBody.Append(sData);
             }
             int iBase = 25 + sDirectory.Length;
             return (iBase + sBody.Length + 1).ToString("00000") + "nam " + cEncoding + "22" + iBase.ToString("00000") + " a 4500"
-                + sDirectory + "\x1E" + sBody + "\x1D";
+                + sDirectory + "\u001E" + sBody + "\u001D";
         }
 
         public void Write(string sName, params string[] sRecords)

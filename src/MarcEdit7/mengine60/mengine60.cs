@@ -280,13 +280,13 @@ namespace mengine60
             }
         }
 
-        //byte string to text: UTF-8, or the user's code page, or MARC-8 (combining marks moved after their base)
+        //byte string to text: UTF-8 as it is, else the user's code page or MARC-8 (combining marks moved after their base), normalized
         private string ToUnicode(string sBytes, bool bUTF8)
         {
             string sText;
             if (bUTF8 || LooksUTF8(sBytes))
             {
-                sText = System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Latin1.GetBytes(sBytes));
+                return rxEntity.Replace(System.Text.Encoding.UTF8.GetString(System.Text.Encoding.Latin1.GetBytes(sBytes)), ResolveEntity);
             }
             else if (UserDefined_Encoding != null)
             {
@@ -315,8 +315,12 @@ namespace mengine60
                 sText = sOut.Append(sMarks).ToString();
             }
 
-            sText = rxEntity.Replace(sText, m => char.ConvertFromUtf32(Convert.ToInt32(m.Groups[1].Value, 16)));
-            return sText.Normalize(helpers.UTFNormalization);
+            return rxEntity.Replace(sText, ResolveEntity).Normalize(helpers.UTFNormalization);
+        }
+
+        private static string ResolveEntity(System.Text.RegularExpressions.Match m)
+        {
+            return char.ConvertFromUtf32(Convert.ToInt32(m.Groups[1].Value, 16));
         }
 
         //text to MARC-8: combining marks before their base, &#xXXXX; where MARC-8 has no form
