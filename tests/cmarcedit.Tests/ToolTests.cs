@@ -75,7 +75,7 @@ namespace cmarcedit.Tests
                 File.AppendAllText(w["rules.txt"], "#NORMAL:#true\n");
                 w.Run("-break", "-s", "in.mrc", "-d", "in.mrk");
                 w.Run("-export_delimited", "-s", "in.mrk", "-d", "out.txt", "-rules", "rules.txt");
-                Assert.Contains("r1,One two,Cooking,Food", File.ReadAllText(w["out.txt"]));
+                Assert.Contains("r1,One two,Cooking;Food", File.ReadAllText(w["out.txt"]));
                 Assert.Contains("does not exist", w.Run("-export_delimited", "-s", "in.mrc", "-d", "out.txt", "-rules", "none.txt"));
             }
         }
