@@ -228,7 +228,6 @@ namespace cmarcedit
                     else if (args[i] == "-clean")
                     {
                         bValidate = true;
-                        i++;
                     }
                     else if (args[i] == "-rules")
                     {
@@ -2265,7 +2264,7 @@ namespace cmarcedit
                         }
 
                         //some functions need to be converted to this format...
-                        if (s.StartsWith("oclcworkid"))
+                        if (s.StartsWith("oclcworkid:"))
                         {
                             Opts["OCLCWORKID"] = true;
                             String tCode = s.Split(":".ToCharArray())[1];

@@ -71,7 +71,7 @@ namespace mengine60
             return Latin1(System.Text.Encoding.UTF8.GetBytes(sText));
         }
 
-        private static bool IsControl(string sTag)
+        internal static bool IsControl(string sTag)
         {
             return sTag.StartsWith("00");
         }
@@ -95,7 +95,7 @@ namespace mengine60
             }
         }
 
-        private static List<string> SplitMarc(string sSource, out int iCode)
+        internal static List<string> SplitMarc(string sSource, out int iCode)
         {
             iCode = 0;
             if (!System.IO.File.Exists(sSource))
@@ -115,7 +115,7 @@ namespace mengine60
             return oRecords;
         }
 
-        private static List<string[]> ParseMarc(string sRecord, out string sError)
+        internal static List<string[]> ParseMarc(string sRecord, out string sError)
         {
             sError = "";
             if (sRecord.Length < 25 || !helpers.IsNumeric(sRecord.Substring(12, 5), ""))
@@ -156,7 +156,7 @@ namespace mengine60
             return oRecord;
         }
 
-        private static string BuildMarc(List<string[]> oRecord)
+        internal static string BuildMarc(List<string[]> oRecord)
         {
             StringBuilder sDirectory = new StringBuilder();
             StringBuilder sBody = new StringBuilder();
@@ -173,7 +173,7 @@ namespace mengine60
             return sLeader + sDirectory.ToString() + "\x1E" + sBody.ToString() + "\x1D";
         }
 
-        private static List<List<string[]>> ParseMnemonic(string sText)
+        internal static List<List<string[]>> ParseMnemonic(string sText)
         {
             List<List<string[]>> oRecords = new List<List<string[]>>();
             List<string[]> oRecord = null;
@@ -216,7 +216,29 @@ namespace mengine60
             return oRecords;
         }
 
-        private static string MnemonicLine(string sTag, string sData, bool bMnemonics)
+        //the records of a MARC (bIsMARC) or mnemonic file, their data as bytes; a malformed MARC record is left out
+        internal static List<List<string[]>> LoadRecords(string sSource, bool bIsMARC)
+        {
+            if (!bIsMARC)
+            {
+                return ParseMnemonic(Latin1(System.IO.File.ReadAllBytes(sSource)));
+            }
+
+            int iCode;
+            string sError;
+            List<List<string[]>> oRecords = new List<List<string[]>>();
+            foreach (string sRaw in SplitMarc(sSource, out iCode))
+            {
+                List<string[]> oRecord = ParseMarc(sRaw, out sError);
+                if (oRecord != null)
+                {
+                    oRecords.Add(oRecord);
+                }
+            }
+            return oRecords;
+        }
+
+        internal static string MnemonicLine(string sTag, string sData, bool bMnemonics)
         {
             if (sTag == "LDR" || IsControl(sTag))
             {

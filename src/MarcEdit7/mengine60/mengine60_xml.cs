@@ -59,7 +59,7 @@ namespace mengine60
             return oRecords.Count;
         }
 
-        private static string[] Subfields(string sData)
+        internal static string[] Subfields(string sData)
         {
             return sData.Length > 2 ? sData.Substring(2).Split(new char[] { '\x1F' }, StringSplitOptions.RemoveEmptyEntries) : new string[0];
         }
