@@ -44,7 +44,6 @@ namespace mengine60
 
         static mengine60()
         {
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             foreach (string sEntry in ANSEL_TABLE.Split('|'))
             {
                 string[] sParts = sEntry.Split(' ');
