@@ -390,21 +390,15 @@ namespace mengine60
         #region MarcBreaker and MarcMaker
         public int ReadMarc(ref string sSource, ref string sDest, out int iCode, int iMode = 1)
         {
-            List<string> oRaw = SplitMarc(sSource, out iCode);
-            if (oRaw == null)
+            List<List<string[]>> oRecords = ReadRecords(sSource, out iCode);
+            if (oRecords == null)
             {
                 return -1;
             }
 
             StringBuilder sOut = new StringBuilder();
-            for (int iRecord = 1; iRecord <= oRaw.Count; iRecord++)
+            foreach (List<string[]> oRecord in oRecords)
             {
-                List<string[]> oRecord = ReadRecord(oRaw[iRecord - 1], iRecord, out iCode);
-                if (oRecord == null)
-                {
-                    return -1;
-                }
-
                 bool bUTF8 = IsUTF8(oRecord);
                 bool bMnemonics = iMode == 1 && !bUTF8;
                 for (int i = 1; i < oRecord.Count; i++)
@@ -437,28 +431,38 @@ namespace mengine60
             }
 
             System.IO.File.WriteAllBytes(sDest, System.Text.Encoding.Latin1.GetBytes(sOut.ToString()));
-            return oRaw.Count;
+            return oRecords.Count;
         }
 
-        //one ISO 2709 record; a malformed one stops the run (iCode 2), or with PanicDump becomes a stub noting the error
-        private List<string[]> ReadRecord(string sRaw, int iRecord, out int iCode)
+        //the ISO 2709 records of a file; a malformed one stops the run (iCode 2), or with PanicDump becomes a stub noting the error
+        private List<List<string[]>> ReadRecords(string sSource, out int iCode)
         {
-            string sError;
-            iCode = 0;
-            List<string[]> oRecord = ParseMarc(sRaw, out sError);
-            if (oRecord == null)
+            List<string> oRaw = SplitMarc(sSource, out iCode);
+            if (oRaw == null)
             {
-                Note("Record #" + iRecord.ToString() + " is malformed: " + sError + ".");
-                if (!PanicDump)
-                {
-                    iCode = 2;
-                    return null;
-                }
-                oRecord = new List<string[]>();
-                oRecord.Add(new string[] { "LDR", "00000nam  2200000   4500" });
-                oRecord.Add(new string[] { "500", "  \u001FaMalformed record #" + iRecord.ToString() + ": " + sError + "." });
+                return null;
             }
-            return oRecord;
+
+            List<List<string[]>> oRecords = new List<List<string[]>>();
+            for (int iRecord = 1; iRecord <= oRaw.Count; iRecord++)
+            {
+                string sError;
+                List<string[]> oRecord = ParseMarc(oRaw[iRecord - 1], out sError);
+                if (oRecord == null)
+                {
+                    Note("Record #" + iRecord.ToString() + " is malformed: " + sError + ".");
+                    if (!PanicDump)
+                    {
+                        iCode = 2;
+                        return null;
+                    }
+                    oRecord = new List<string[]>();
+                    oRecord.Add(new string[] { "LDR", "00000nam  2200000   4500" });
+                    oRecord.Add(new string[] { "500", "  \u001FaMalformed record #" + iRecord.ToString() + ": " + sError + "." });
+                }
+                oRecords.Add(oRecord);
+            }
+            return oRecords;
         }
 
         public int ReadMnemonic(ref string sSource, ref string sDest, out int iCode, int iMode = 1)

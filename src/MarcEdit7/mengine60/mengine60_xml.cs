@@ -17,28 +17,20 @@ namespace mengine60
         //the records of a MARC file with their data as text (MARC-8 and code pages converted), LDR/09 a
         private List<List<string[]>> ReadUnicode(string sSource, out int iCode)
         {
-            List<string> oRaw = SplitMarc(sSource, out iCode);
-            if (oRaw == null)
+            List<List<string[]>> oRecords = ReadRecords(sSource, out iCode);
+            if (oRecords == null)
             {
                 return null;
             }
 
-            List<List<string[]>> oRecords = new List<List<string[]>>();
-            for (int iRecord = 1; iRecord <= oRaw.Count; iRecord++)
+            foreach (List<string[]> oRecord in oRecords)
             {
-                List<string[]> oRecord = ReadRecord(oRaw[iRecord - 1], iRecord, out iCode);
-                if (oRecord == null)
-                {
-                    return null;
-                }
-
                 bool bUTF8 = IsUTF8(oRecord);
                 for (int i = 1; i < oRecord.Count; i++)
                 {
                     oRecord[i][1] = ToUnicode(oRecord[i][1], bUTF8);
                 }
                 SetEncodingFlag(oRecord, 'a');
-                oRecords.Add(oRecord);
             }
             return oRecords;
         }
