@@ -102,6 +102,15 @@ namespace cmarcedit.Tests
                 Assert.Contains("\n3", w.Run("-marccount", "-s", "in.mrc"));
                 Assert.Contains("\n3", w.Run("-marccount", "-s", "in.mrk"));
                 Assert.Contains("Source File does not exist...Stopping.", w.Run("-marccount", "-s", "none.mrc"));
+                System.Diagnostics.Process.Start("chattr", "+i " + w["in.mrc"]).WaitForExit();
+                try
+                {
+                    Assert.Contains("\n3", w.Run("-marccount", "-s", "in.mrc"));
+                }
+                finally
+                {
+                    System.Diagnostics.Process.Start("chattr", "-i " + w["in.mrc"]).WaitForExit();
+                }
             }
         }
 

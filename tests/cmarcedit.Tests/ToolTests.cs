@@ -19,6 +19,7 @@ namespace cmarcedit.Tests
                 Assert.Contains("3 files have been generated", w.Run("-split", "-s", "in.mrc", "-d", "parts/", "-records", "2"));
                 Assert.Equal(R(1) + R(2), w.Read("parts/msplit00000000.mrc"));
                 Assert.Equal(R(5), w.Read("parts/msplit00000002.mrc"));
+                Assert.Contains("3 files have been generated", w.Run("-split", "-s", "in.mrc", "-d", "flat", "-records", "2"));
                 w.Run("-join", "-s", "parts/msplit00000001.mrc;parts/msplit00000000.mrc", "-d", "two.mrc");
                 Assert.Equal(R(3) + R(4) + R(1) + R(2), w.Read("two.mrc"));
                 File.WriteAllText(w["parts/note.txt"], "x");
@@ -57,6 +58,7 @@ namespace cmarcedit.Tests
                 w.Run("-character", "-encoding", "marc8,utf8", "-s", "a.mrk", "-d", "u.mrk");
                 Assert.Contains("=245  00$aCafe\u00CC\u0081.", w.Read("u.mrk"));
                 Assert.Contains("cannot be identical", w.Run("-character", "-encoding", "marc8,utf8", "-s", "a.mrk", "-d", "a.mrk"));
+                Assert.Contains("=245  00$aCaf{acute}e.", w.Read("a.mrk"));
                 Assert.Contains("Usage: cmarcedit.exe -character", w.Run("-character", "-encoding", "utf8", "-s", "a.mrk", "-d", "b.mrk"));
             }
         }

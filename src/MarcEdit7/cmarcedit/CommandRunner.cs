@@ -13,7 +13,7 @@ namespace cmarcedit
         static bool IsMARC(string sSource)
         {
             char[] cBuffer = new char[1024];
-            FileStream fs = new FileStream(sSource, FileMode.Open);
+            FileStream fs = new FileStream(sSource, FileMode.Open, FileAccess.Read);
             StreamReader sr = new StreamReader(fs, System.Text.Encoding.GetEncoding(1252));
             sr.Read(cBuffer, 0 , 1024);
             sr.Close();
@@ -297,21 +297,7 @@ namespace cmarcedit
                     else if (args[i] == "-d")
                     {
                         sDest = args[i + 1];
-                        try
-                        {
-                            if (!sDest.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()))
-                            {
-                                System.IO.File.Create(sDest).Close();
-                            }
-                        }
-                        catch
-                        {
-
-                        }
-                        finally
-                        {
-                            i++;
-                        }
+                        i++;
                     }
                     else if (args[i] == "-export_delimited")
                     {
