@@ -87,7 +87,7 @@ namespace mengine60
                 }
                 else if (eFunction == BATCH_FUNCTIONS.BATCH_2XML)
                 {
-                    iResult = ReadMARCXML(ref sIn, ref sOut, true, out iCode);
+                    iResult = ReadMARCtoXML(ref sIn, ref sOut, ref sXSLT, true, out iCode);
                 }
                 else if (string.IsNullOrEmpty(sXSLT))
                 {
