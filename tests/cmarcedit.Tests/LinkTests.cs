@@ -7,7 +7,7 @@ namespace cmarcedit.Tests
     public class LinkTests
     {
         static readonly string[] RECORDS = new string[] {
-            Work.Rec('a', "001 ocm123", "100 1 $aSmith, John,$d1950-", "245 10$aCafe life.", "336   $atext$2rdacontent", "337   $aunmediated$2rdamedia",
+            Work.Rec('a', "001 ocm123", "035   $a(OCoLC)ocm123", "100 1 $aSmith, John,$d1950-", "245 10$aCafe life.", "336   $atext$2rdacontent", "337   $aunmediated$2rdamedia",
                 "338   $avolume$2rdacarrier", "650  0$aCooking$xHistory.", "650  2$aCooking.", "655  7$aCookbooks.$2lcgft", "700 1 $aNobody, Known."),
             Work.Rec('a', "001 (OCoLC)555", "100 1 $aSmith, Jane.$0http://example.org/jane", "650  0$aUnknown topic.") };
 
@@ -80,6 +80,8 @@ namespace cmarcedit.Tests
                 Assert.Equal(1, sMrk.Split("$0").Length - 2);
                 Assert.Contains("=650  \\2$aCooking.$0https://id.nlm.nih.gov/mesh/D000001\r\n", sMrk);
                 Assert.Contains("=758  \\\\$iHas work manifested:", sMrk);
+                w.Run("-buildlinks", "-s", "in.mrk", "-d", "work.mrk", "-rules", sProfile, "-options", "oclcworkid:035");
+                Assert.Contains("$1http://worldcat.org/entity/work/id/999\r\n\r\n=LDR", w.Read("work.mrk"));
                 w.Run("-buildlinks", "-s", "in.mrk", "-d", "viaf.mrk", "-rules", sProfile, "-options", "lcid,viaf:dnb");
                 sMrk = w.Read("viaf.mrk");
                 Assert.Contains("$d1950-$0http://id.loc.gov/authorities/names/n00000001$1http://viaf.org/viaf/12345\r\n", sMrk);

@@ -150,7 +150,7 @@ namespace meedit60
             }
 
             string sNumber = mengine60.mengine60.IsControl(sField) ? oField[1] : Subfield(oField[1], 'a') ?? "";
-            sNumber = sNumber.Replace("(OCoLC)", "").Replace("ocm", "").Replace("ocn", "").Trim();
+            sNumber = sNumber.Replace("(OCoLC)", "", StringComparison.OrdinalIgnoreCase).Replace("ocm", "").Replace("ocn", "").Trim();
             string sUri = Lookup("oclcwork", sNumber);
             if (sUri != null && !oRecord.Exists(oFind => oFind[0] == "758" && oFind[1].Contains("\x1F" + "1" + sUri)))
             {
