@@ -62,7 +62,7 @@ namespace meedit60
             System.IO.File.WriteAllText(sDest, sOut.ToString(), new UTF8Encoding(false));
         }
 
-        //adds the URIs of the headings that the profile's services know, as DESIGN's options say; returns sDest, or "" when nothing could be done
+        //adds the URIs of the headings that the profile's services know, as the options ask; returns sDest, or "" when nothing could be done
         public string BuildLinks(string sSource, string sDest, Hashtable oOptions, bool bFlag)
         {
             string sProfile = oOptions["RULESFILE"] as string ?? helpers.ConfigDataPath() + "linked_data_profile.xml";
