@@ -1858,13 +1858,13 @@ namespace cmarcedit
                     {
                         if (helpers.IsNumeric(sOut, ""))
                         {
-                            iIn = System.Convert.ToInt32(sOut);
+                            iOut = System.Convert.ToInt32(sOut);
                         }
                         else
                         {
                             //disect text...
                             sOut = sOut.Substring(0, sOut.IndexOf("(") - 1).Trim();
-                            iIn = Convert.ToInt32(sOut);
+                            iOut = Convert.ToInt32(sOut);
                         }
                     }
                     else
@@ -1872,10 +1872,10 @@ namespace cmarcedit
                         switch (sOut.ToLower())
                         {
                             case "utf8":
-                                iIn = 1;
+                                iOut = 1;
                                 break;
                             default:
-                                iIn = 0;
+                                iOut = 0;
                                 break;
                         }
                     }
@@ -1884,13 +1884,13 @@ namespace cmarcedit
                     {
                         if (helpers.IsNumeric(sIn, ""))
                         {
-                            iOut = System.Convert.ToInt32(sIn);
+                            iIn = System.Convert.ToInt32(sIn);
                         }
                         else
                         {
                             //disect text...
                             sIn = sIn.Substring(0, sIn.IndexOf("(") - 1).Trim();
-                            iOut = System.Convert.ToInt32(sIn);
+                            iIn = System.Convert.ToInt32(sIn);
                         }
                     }
                     else
@@ -1898,10 +1898,10 @@ namespace cmarcedit
                         switch (sIn.ToLower())
                         {
                             case "utf8":
-                                iOut = 1;
+                                iIn = 1;
                                 break;
                             default:
-                                iOut = 0;
+                                iIn = 0;
                                 break;
                         }
                     }
@@ -1929,7 +1929,7 @@ namespace cmarcedit
                             }
 
                             Console.WriteLine("Starting to process " + s + "\nSaving to: " + thisfile);
-                            ConvertEncoding(s, thisfile, iOut, iIn);
+                            ConvertEncoding(s, thisfile, iIn, iOut);
                             Print2Console("Completed processing file: " + s, bSilent);
                         }
                     }
