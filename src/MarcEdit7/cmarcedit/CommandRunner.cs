@@ -1759,7 +1759,7 @@ namespace cmarcedit
                 {
 
                     Print2Console("in the right function", bSilent);
-                    string x = "Usage: cmarcedit.exe -character\n" +
+                    string sUsage = "Usage: cmarcedit.exe -character\n" +
                             "\t-s: Required: Source File [Can be a file or directory]\n" +
                             "\t-d: Required: Destination File[Can be a file or directory]\n" +
                             "\t-encoding [source encoding, dest encoding] (valid values: utf8,marc8, codepage)\n" +
@@ -1773,7 +1773,7 @@ namespace cmarcedit
 
                     if (bHelp)
                     {
-                        Print2Console(x, bSilent);
+                        Print2Console(sUsage, bSilent);
                         return;
                     }
 
@@ -1838,13 +1838,13 @@ namespace cmarcedit
 
                     if (string.IsNullOrEmpty(sEncoding))
                     {
-                        Print2Console(x, bSilent);
+                        Print2Console(sUsage, bSilent);
                         return;
                     }
 
                     if (sEncoding.IndexOf(",") == -1)
                     {
-                        Print2Console(x, bSilent);
+                        Print2Console(sUsage, bSilent);
                         return;
                     }
 
