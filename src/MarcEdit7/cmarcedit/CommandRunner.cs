@@ -1178,7 +1178,7 @@ namespace cmarcedit
                     }
 
 
-                    string ext = "";
+                    string sInFile = "";
 
                     dtStart = System.DateTime.Now;
 
@@ -1232,30 +1232,30 @@ namespace cmarcedit
                         sFiles = System.IO.Directory.GetFiles(sSource);
                         foreach (string f in sFiles)
                         {
-                            ext = "";
+                            sInFile = "";
                             if (exts.Length == 1 && exts[0] == "")
                             {
-                                ext = f;
+                                sInFile = f;
                             }
 
-                            if (ext.Length == 0)
+                            if (sInFile.Length == 0)
                             {
                                 foreach (string s in exts)
                                 {
                                     if (f.ToLower().EndsWith(s.ToLower()))
                                     {
-                                        ext = f;
+                                        sInFile = f;
                                         break;
                                     }
                                 }
                             }
 
-                            if (ext != "")
+                            if (sInFile != "")
                             {
                                 sFile = sSource + "processed_files" + sData
                                     + System.IO.Path.GetFileNameWithoutExtension(f) + ".mrc";
 
-                                iRecord += objCMAPI.ReadXMLtoMARC(ref ext, ref sFile,
+                                iRecord += objCMAPI.ReadXMLtoMARC(ref sInFile, ref sFile,
                                     ref sMXSLT, ref sXSLT, false, out iCode, iMode);
                             }
                         }
