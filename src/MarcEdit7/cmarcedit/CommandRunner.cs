@@ -1082,13 +1082,13 @@ namespace cmarcedit
                             iRecord = -1;
                         }
 
-                        string sData = System.IO.Path.DirectorySeparatorChar.ToString();
+                        string sSeparator = System.IO.Path.DirectorySeparatorChar.ToString();
 
                         try
                         {
-                            if (!sSource.EndsWith(sData))
+                            if (!sSource.EndsWith(sSeparator))
                             {
-                                sSource = sSource + sData;
+                                sSource = sSource + sSeparator;
                             }
                             System.IO.Directory.CreateDirectory(sSource + "processed_files");
                         }
@@ -1127,7 +1127,7 @@ namespace cmarcedit
 
                             if (sInFile != "")
                             {
-                                sOutFile = sSource + "processed_files" + sData
+                                sOutFile = sSource + "processed_files" + sSeparator
                                      + System.IO.Path.GetFileNameWithoutExtension(sFile) + ".xml";
 
                                 iRecord += objCMAPI.ReadMARCtoXML(ref sInFile, ref sOutFile, ref sXSLT, false,
@@ -1211,13 +1211,13 @@ namespace cmarcedit
                             return;
                         }
 
-                        string sData = System.IO.Path.DirectorySeparatorChar.ToString();
+                        string sSeparator = System.IO.Path.DirectorySeparatorChar.ToString();
 
                         try
                         {
-                            if (!sSource.EndsWith(sData))
+                            if (!sSource.EndsWith(sSeparator))
                             {
-                                sSource = sSource + sData;
+                                sSource = sSource + sSeparator;
                             }
                             System.IO.Directory.CreateDirectory(sSource + "processed_files");
                         }
@@ -1252,7 +1252,7 @@ namespace cmarcedit
 
                             if (sInFile != "")
                             {
-                                sFile = sSource + "processed_files" + sData
+                                sFile = sSource + "processed_files" + sSeparator
                                     + System.IO.Path.GetFileNameWithoutExtension(f) + ".mrc";
 
                                 iRecord += objCMAPI.ReadXMLtoMARC(ref sInFile, ref sFile,
