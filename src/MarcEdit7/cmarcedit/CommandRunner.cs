@@ -2338,7 +2338,7 @@ namespace cmarcedit
                     iRecord = 0;
 
                     string sWrkDest = sDest;
-                    bool bCreateLog = false;
+                    bool bMARC = false;
 
                     //test if this is a MARC file or not.  If so, convert to mnemonint temp and process.
 
@@ -2346,7 +2346,7 @@ namespace cmarcedit
                     
                     if (IsMARC(sSource))
                     {
-                        bCreateLog = true;
+                        bMARC = true;
                         string sResult = System.IO.Path.GetTempFileName();
                         sWrkDest = System.IO.Path.GetTempFileName();
 
@@ -2405,7 +2405,7 @@ namespace cmarcedit
                         return;
                     }
 
-                    if (bCreateLog)
+                    if (bMARC)
                     {
                         if (!sDest.ToLower().EndsWith(".mrk"))
                         {
@@ -2475,7 +2475,7 @@ namespace cmarcedit
             String sTempDestination = System.IO.Path.GetTempFileName();
             String sUnicodeFile = "";
 
-            bool bFilter = false;
+            bool bToMnemonic = false;
 
             int iCode = 0;
 
@@ -2487,12 +2487,12 @@ namespace cmarcedit
             {
                 //Need to convert it to a MARC.........
 
-                bFilter = true; ;
+                bToMnemonic = true; ;
 
 
                 if (d.ToLower().EndsWith("mrc"))
                 {
-                    bFilter = false;
+                    bToMnemonic = false;
                 }
                 api.ReadMnemonic(ref sOldSource, ref sTempDestination, out iCode);
 
@@ -2582,7 +2582,7 @@ namespace cmarcedit
 
             //If the original file was not a MARC file and the destination is not a MARC file, we'll try and convert
             //the output back to mnemonic
-            if (bFilter)
+            if (bToMnemonic)
             {
                 string sTempFile = System.IO.Path.GetTempFileName();
 
