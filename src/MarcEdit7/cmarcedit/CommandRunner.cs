@@ -1007,7 +1007,7 @@ namespace cmarcedit
                     dtStart = System.DateTime.Now;
 
                     iRecord = objCMAPI.ReadXMLtoXML(ref sSource, ref sDest, ref sXSLT,
-                        out iCode); ;
+                        out iCode);
 
                     //stop the clock...
                     dtEnd = System.DateTime.Now;
@@ -1264,7 +1264,7 @@ namespace cmarcedit
                     {
                         iRecord = objCMAPI.ReadXMLtoMARC(ref sSource, ref sDest,
                             ref sMXSLT, ref sXSLT, false, out iCode,
-                             iRecord); ;
+                             iRecord);
                     }
 
                     //stop the clock...
@@ -2479,7 +2479,6 @@ namespace cmarcedit
 
             int iCode = 0;
 
-            String sOut = s;
             mengine60.mengine60 api = helpers.CreateMARCEngine();
 
             //Check if the source file is MARC...
@@ -2487,7 +2486,7 @@ namespace cmarcedit
             {
                 //Need to convert it to a MARC.........
 
-                bToMnemonic = true; ;
+                bToMnemonic = true;
 
 
                 if (d.ToLower().EndsWith("mrc"))
@@ -2504,7 +2503,7 @@ namespace cmarcedit
             }
             else
             {
-                sOldSource = sOut;
+                sOldSource = s;
             }
 
 
