@@ -122,7 +122,7 @@ namespace cmarcedit.Tests
                 w.Write("in.mrc", string.Concat(System.Linq.Enumerable.Repeat(MARC8, 30)));
                 Assert.Equal(2000, w.Run("-view", "-s", "in.mrc").Split('\n')[1].TrimEnd().Length);
                 Assert.Equal("00078nam  2200049 a 45000010005000002450", w.Run("-view", "-s", "in.mrc", "-buffer", "40").Split('\n')[1]);
-                Assert.Contains("by me.\u001E\u001D\n", w.Run("-view", "-s", "in.mrc", "-buffer", "ALL").Replace("\u00E2", "\u00E2"));
+                Assert.Contains("by me.\u001E\u001D\n", w.Run("-view", "-s", "in.mrc", "-buffer", "ALL"));
                 Assert.Contains("=245  10$aCaf{acute}e", w.Run("-view", "-s", "in.mrc", "-pretty"));
                 Assert.DoesNotContain("Exception", w.Run("-view", "-s", "none.mrc"));
             }
